@@ -34,7 +34,7 @@ async function act(fn) {
 
 async function render() {
   const st = await (await fetch('/signin/state')).json();
-  for (const id of ['broken', 'setup', 'signin', 'signedIn', 'methods']) $(id).hidden = true;
+  for (const id of ['broken', 'setup', 'signin', 'signedIn', 'methods', 'removePassRow', 'offRow']) $(id).hidden = true;
   if (st.broken) { $('broken').hidden = false; $('brokenText').textContent = st.message; return; }
   if (!st.on) { $('setup').hidden = false; $('methods').hidden = false; $('setLabel').textContent = 'Set a passphrase'; }
   else if (!st.signedIn) $('signin').hidden = false;
