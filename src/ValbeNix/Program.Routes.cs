@@ -39,6 +39,8 @@ namespace ValbeNix {
             }
             if (path.StartsWith("/proxy/", StringComparison.Ordinal)) { Proxy(req, res, path.Substring("/proxy".Length)); return; }
             if (method == "POST" && path == "/webhook") { Webhook(res, ReadBody(req)); return; }
+            // The trading page is not part of this source: without it, / leads to the sign-in page.
+            if (method == "GET" && path == "/" && !File.Exists(Path.Combine(ExeDir, "index.html"))) { res.Redirect("/signin"); res.Close(); return; }
             if (method == "GET") { ServeFile(res, path == "/" ? "/index.html" : path); return; }
             ServeError(res, 404, "not found");
         }
