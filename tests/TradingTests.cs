@@ -12,6 +12,15 @@ public class TradingTests {
         return p.StandardOutput.ReadLine();
     }
 
+    // The exchange stand-in on its own port, once it listens.
+    static Process StartExchange(out string url) {
+        int port = Dt.FreePort();
+        var p = Process.Start(new ProcessStartInfo("node", "stubs/exchange.js " + port) { WorkingDirectory = Dt.Root, RedirectStandardOutput = true });
+        p.StandardOutput.ReadLine();
+        url = "http://127.0.0.1:" + port;
+        return p;
+    }
+
     [Fact]
     public async Task StoredKeySignsARequestThatRecoversToItsAddress() {
         using var dt = new Dt();
@@ -28,10 +37,8 @@ public class TradingTests {
 
     [Fact]
     public async Task SimModeRefusesSigningAndTheExchangeButForwardsInfo() {
-        int exchangePort = Dt.FreePort();
-        using var exchange = Process.Start(new ProcessStartInfo("node", "stubs/exchange.js " + exchangePort) { WorkingDirectory = Dt.Root, RedirectStandardOutput = true });
-        exchange.StandardOutput.ReadLine();
-        using var dt = new Dt("--sim", new Dictionary<string, string> { { "DT_EXCHANGE_URL", "http://127.0.0.1:" + exchangePort } });
+        using var exchange = StartExchange(out string exchangeUrl);
+        using var dt = new Dt("--sim", new Dictionary<string, string> { { "DT_EXCHANGE_URL", exchangeUrl } });
         try {
             Assert.Contains("*** SIM MODE", dt.Output);
             await dt.SetUp();
@@ -44,10 +51,8 @@ public class TradingTests {
 
     [Fact]
     public async Task SignedExchangeRequestReachesTheStandInThroughTheProxy() {
-        int exchangePort = Dt.FreePort();
-        using var exchange = Process.Start(new ProcessStartInfo("node", "stubs/exchange.js " + exchangePort) { WorkingDirectory = Dt.Root, RedirectStandardOutput = true });
-        exchange.StandardOutput.ReadLine();
-        using var dt = new Dt(env: new Dictionary<string, string> { { "DT_EXCHANGE_URL", "http://127.0.0.1:" + exchangePort } });
+        using var exchange = StartExchange(out string exchangeUrl);
+        using var dt = new Dt(env: new Dictionary<string, string> { { "DT_EXCHANGE_URL", exchangeUrl } });
         try {
             await dt.SetUp();
             await Dt.Post(dt.Http, "/key/store", Key);
