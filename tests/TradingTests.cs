@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using Xunit;
 
 public class TradingTests {
@@ -67,15 +68,21 @@ public class TradingTests {
     [Fact]
     public async Task WebhookQueuesForTheSignedInPageWithTheRightToken() {
         string data = Directory.CreateTempSubdirectory("dt-test-").FullName;
-        File.WriteAllText(Path.Combine(data, "webhook_token.txt"), "s3cret\n");
-        using var dt = new Dt(data: data);
+        File.WriteAllText(Path.Combine(data, "webhook_token.txt"), "s3cret-é\n");
+        // A system code page that is not UTF-8: a body posted without a charset is still read as UTF-8.
+        using var dt = new Dt(data: data, env: new Dictionary<string, string> { ["LC_ALL"] = "C" });
         Assert.Contains("NOTE: a webhook token exists", dt.Output);
         await dt.SetUp();
         await Dt.Get(dt.Http, "/hotkeys");
         var anon = dt.Client("127.0.0.1");
         Assert.Equal(401, (await Dt.Post(anon, "/webhook", "{\"token\":\"wrong\",\"action\":\"SELL\"}")).Status);
-        Assert.Equal(400, (await Dt.Post(anon, "/webhook", "{\"token\":\"s3cret\",\"action\":\"HOLD\"}")).Status);
-        Assert.Equal(200, (await Dt.Post(anon, "/webhook", "{\"token\":\"s3cret\",\"action\":\"SELL\"}")).Status);
+        async Task<int> PostNoCharset(string action) {
+            var body = new ByteArrayContent(Encoding.UTF8.GetBytes("{\"token\":\"s3cret-é\",\"action\":\"" + action + "\"}"));
+            body.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+            return (int)(await anon.PostAsync("/webhook", body)).StatusCode;
+        }
+        Assert.Equal(400, await PostNoCharset("HOLD"));
+        Assert.Equal(200, await PostNoCharset("SELL"));
         Assert.Equal("{\"keys\":[\"SELL\"]}", (await Dt.Get(dt.Http, "/hotkeys")).Body);
     }
 

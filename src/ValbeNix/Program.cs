@@ -16,6 +16,7 @@ namespace ValbeNix {
         static string EnsureSignerLocked() {
             // A live child is reused; an exited one is dropped so the spawn below replaces it.
             if (signerProc != null && !signerProc.HasExited) return null;
+            if (signerProc != null) signerProc.Dispose();
             signerProc = null;
             string key = LoadKey();
             if (key == null) return "no key stored";
@@ -49,6 +50,7 @@ namespace ValbeNix {
                     Console.WriteLine("Signer failed to start: " +
                         (readyTimed ? "(timeout)" : (ready == null ? "(no output)" : ready)));
                     try { p.Kill(); } catch (Exception) {}
+                    p.Dispose();
                     return readyTimed ? "signer failed to start (timeout)" : "signer failed to start";
                 }
                 signerProc = p;
@@ -83,6 +85,7 @@ namespace ValbeNix {
                     if (timedOut) {
                         Console.WriteLine("Signer timed out — killing and respawning on next request.");
                         try { signerProc.Kill(); } catch (Exception) {}
+                        signerProc.Dispose();
                         signerProc = null;
                         error = "signer timed out";
                         return null;
@@ -91,6 +94,7 @@ namespace ValbeNix {
                     // next call respawns it.
                     if (resp == null) { // child died
                         try { signerProc.Kill(); } catch (Exception) {}
+                        signerProc.Dispose();
                         signerProc = null;
                         error = "signer died";
                         return null;
@@ -108,7 +112,9 @@ namespace ValbeNix {
         // Read the request body as text using the request's declared
         // Content-Type encoding (UTF-8 if none).
         static string ReadBody(HttpListenerRequest request) {
-            using (StreamReader sr = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8)) {
+            // ContentEncoding is never null: without a charset it is the system code page.
+            bool hasCharset = (request.ContentType ?? "").IndexOf("charset=", StringComparison.OrdinalIgnoreCase) >= 0;
+            using (StreamReader sr = new StreamReader(request.InputStream, hasCharset ? request.ContentEncoding : Encoding.UTF8)) {
                 return sr.ReadToEnd();
             }
         }
@@ -426,7 +432,7 @@ namespace ValbeNix {
             foreach (var w in snapshot) {
                 // A failed write removes that client; a slow client still holds up the ones after
                 // it in this loop.
-                try { w.Write("event: " + ev + "\ndata: 1\n\n"); w.Flush(); }
+                try { lock (w) { w.Write("event: " + ev + "\ndata: 1\n\n"); w.Flush(); } }
                 catch { lock (_sseLock) { _sseClients.Remove(w); } }
             }
         }
@@ -447,7 +453,7 @@ namespace ValbeNix {
                 // as long as it stays connected.
                 while (true) { // keep-alive comment every 15s; write fails when client disconnects -> exit
                     Thread.Sleep(15000);
-                    w.Write(": ping\n\n"); w.Flush();
+                    lock (w) { w.Write(": ping\n\n"); w.Flush(); }
                 }
             } catch { /* client gone or flush failed */ }
             finally {
