@@ -643,11 +643,11 @@ namespace ValbeNix {
                     if (key != "") {
                         // No signed-in page, nothing is listening: a queue nobody emptied
                         // would merely pile up until the next load replayed days-old keypresses.
-                        bool someoneElse = false;
+                        bool someoneCanAct = false;
                         // Any failure reading sign-in state counts as nobody signed in, so the key
                         // is logged as refused rather than queued.
-                        try { someoneElse = SignIn.SomeoneCanAct(); } catch (Exception) { someoneElse = false; } // an unreadable sign-in store must not stop the hotkey logging that it was refused
-                        if (!someoneElse) {
+                        try { someoneCanAct = SignIn.SomeoneCanAct(); } catch (Exception) { someoneCanAct = false; } // an unreadable sign-in store must not stop the hotkey logging that it was refused
+                        if (!someoneCanAct) {
                             string ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                             lock (hotkeyLock) HotkeyLogWrite(hotkeyLog, ts + " Hotkey " + key + " ignored: no signed-in page is open, nothing was queued");
                         } else {
